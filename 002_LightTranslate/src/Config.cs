@@ -9,6 +9,8 @@ namespace LightTranslate
         public string Endpoint = "http://127.0.0.1:11435/api/chat";
         public string Model = "qwen3:4b-instruct-2507-q4_K_M";
         public bool AutoTranslate = true;
+        public bool CheckUpdates = true;
+        public System.Collections.Generic.List<string> ExcludedApps = AppFilter.DefaultList();
 
         public static string PathName =>
             Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "settings.json");
@@ -22,6 +24,8 @@ namespace LightTranslate
             {
                 var loaded = new JavaScriptSerializer().Deserialize<Config>(File.ReadAllText(PathName));
                 fallback.AutoTranslate = loaded.AutoTranslate;
+                fallback.CheckUpdates = loaded.CheckUpdates;
+                if (loaded.ExcludedApps != null) fallback.ExcludedApps = loaded.ExcludedApps;
             }
             catch { }
             return fallback;

@@ -32,4 +32,13 @@ public class Settings : Form {
     /// Adds a caption label at ly and a text box at ty; secret masks typed characters.
     /// </summary>
     TextBox Field(string caption, string value, int ly, int ty, bool secret) { Controls.Add(new Label { Text=caption, Left=22, Top=ly, Width=490 }); TextBox t=new TextBox { Text=value, Left=22, Top=ty, Width=492, UseSystemPasswordChar=secret }; Controls.Add(t); return t; }
-}}
+}
+public class Bubble : Form {
+    protected override bool ShowWithoutActivation { get { return true; } }
+    protected override CreateParams CreateParams { get { var p = base.CreateParams; p.ExStyle |= 0x08000000; return p; } }
+    public Bubble(Action click) {
+        FormBorderStyle = FormBorderStyle.None; ShowInTaskbar = false; TopMost = true; Size = new Size(42, 36);
+        var b = new Button { Text = "译", Dock = DockStyle.Fill, BackColor = Color.FromArgb(22, 105, 93), ForeColor = Color.White, FlatStyle = FlatStyle.Flat }; Controls.Add(b); b.Click += (s,e)=>click();
+    }
+}
+}
