@@ -285,8 +285,8 @@ namespace LightTranslate {
 
         // ---- Bidirectional exact-definition lookup ----------------------------------------------
 
-        void Refine(string chinese, int start, int length) { Track(RefineCore(chinese, start, length)); }
-        void RefineEnglish(int start, int length) { Track(RefineEnglishCore(start, length)); }
+        void Refine(string chinese, int start, int length) { if (!popup.TryKnownTarget(chinese)) Track(RefineCore(chinese, start, length)); }
+        void RefineEnglish(int start, int length) { if (!popup.TryKnownSource(start, length)) Track(RefineEnglishCore(start, length)); }
         async void Track(Task lookup) {
             popup.Lookups++;
             try { try { await lookup; } catch { } } finally { popup.Lookups--; }
@@ -357,7 +357,7 @@ namespace LightTranslate {
         }
 
         protected override void ExitThreadCore() {
-            timer.Stop(); if (request != null) request.Cancel(); if (wordRequest != null) wordRequest.Cancel(); LocalRuntime.Stop(); UnregisterHotKey(hotkeys.Handle, 1); hotkeys.DestroyHandle();
+            timer.Stop(); if (request != null) request.Cancel(); if (wordRequest != null) wordRequest.Cancel(); LocalRuntime.Stop(); UnregisterHotKey(hotkeys.Handle, 1); hotkeys.ReleaseHandle();
             tray.Visible = false; tray.Dispose(); bubble.Dispose(); popup.Dispose();
             base.ExitThreadCore();
         }
