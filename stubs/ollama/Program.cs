@@ -29,7 +29,6 @@ namespace OllamaStandIn
             var listener = new HttpListener();
             listener.Prefixes.Add("http://" + host + "/");
             listener.Start();
-            Console.WriteLine("Listening on " + host + " (version " + Version + ")");
             while (true)
             {
                 var context = listener.GetContext();
