@@ -1,0 +1,213 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using LightTranslate;
+using Xunit;
+
+/// <summary>
+/// The tray app as Program starts it, with xterm driven by xdotool as the other window: selections,
+/// the bubble, the excluded list, the hotkey, the demo with its pairs, copy, Esc and read aloud.
+/// </summary>
+public class DesktopTests : IDisposable
+{
+    App app;
+    Process xterm, tray;
+    readonly string spoken = Path.Combine(Path.GetTempPath(), "spoken-" + Guid.NewGuid().ToString("N"));
+
+    readonly SynchronizationContext previous = SynchronizationContext.Current;
+
+    // The app's awaits come back to its UI thread through the Windows Forms context, as under Application.Run.
+    public DesktopTests()
+    {
+        Harness.PullModel();
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+    }
+
+    public void Dispose()
+    {
+        if (app != null) app.ExitThread();
+        if (xterm != null && !xterm.HasExited) xterm.Kill();
+        if (tray != null && !tray.HasExited) tray.Kill();
+        File.Delete(Path.Combine(Harness.Out, "settings.json"));
+        Harness.Run("pkill -f 'out/runtime/[o]llama.exe serve' || true");
+        Harness.WriteSettings(null);
+        LocalRuntime.Stop();
+        Harness.Pump(200);
+        SynchronizationContext.SetSynchronizationContext(previous);
+    }
+
+    static Popup Popup { get { return Application.OpenForms.OfType<Popup>().FirstOrDefault(); } }
+    static Bubble Bubble { get { return Application.OpenForms.OfType<Bubble>().FirstOrDefault(); } }
+    static Button Button(Control form, string text) { return form.Controls.OfType<Button>().Single(b => b.Text == text); }
+
+    /// <summary>Clicks a button as the mouse does; the popup's buttons take no focus, so PerformClick would not.</summary>
+    static void Click(Button button) { typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(button, new object[] { EventArgs.Empty }); }
+
+    void StartApp(string settings, bool demo = false)
+    {
+        Harness.WriteSettings(settings);
+        app = new App(demo);
+        Harness.Pump(300);
+    }
+
+    /// <summary>Starts the tray app as the README does and waits for its start balloon.</summary>
+    void StartTray(string settings)
+    {
+        string file = Path.Combine(Harness.Out, "settings.json");
+        if (settings == null) File.Delete(file); else File.WriteAllText(file, settings);
+        tray = Process.Start(new ProcessStartInfo("bash", "run.sh LightTranslate") { UseShellExecute = false, WorkingDirectory = Harness.Root });
+        Assert.True(Shown("即可互译", 60), "no start balloon");
+    }
+
+    /// <summary>The first window on screen whose name (a control's text under Mono) matches, or null.</summary>
+    static string Window(string pattern)
+    {
+        string list = Harness.Run("for w in $(xdotool search --onlyvisible --name ''); do echo \"$w $(xdotool getwindowname $w)\"; done");
+        foreach (string line in list.Split('\n'))
+        {
+            int space = line.IndexOf(' ');
+            if (space > 0 && System.Text.RegularExpressions.Regex.IsMatch(line.Substring(space + 1), pattern)) return line.Substring(0, space);
+        }
+        return null;
+    }
+
+    static bool Shown(string pattern, int seconds = 15)
+    {
+        var watch = Stopwatch.StartNew();
+        do if (Window(pattern) != null) return true;
+        while (watch.Elapsed.TotalSeconds < seconds && Sleep());
+        return false;
+    }
+
+    // The popup's status once a translation has come back with its pairs. Mono names a window by its
+    // control's text, except a rich text box after its first text.
+    const string Translated = "^选中任一词语查看对应";
+
+    static bool Sleep() { Thread.Sleep(200); return true; }
+
+    /// <summary>Opens an xterm showing the word, then double-clicks it, holding the second press as a hand would.</summary>
+    void SelectInXterm(string word)
+    {
+        xterm = Process.Start("xterm", "-geometry 40x5+300+300 -e bash -c \"echo " + word + "; sleep 60\"");
+        Harness.Run("xdotool search --sync --onlyvisible --pid " + xterm.Id);
+        Thread.Sleep(500);
+        Harness.Run("xdotool mousemove 310 307 click 1 mousedown 1 sleep 0.3 mouseup 1");
+    }
+
+    [Fact]
+    public void SelectionInAnotherWindowIsTranslated()
+    {
+        StartTray(null);
+        SelectInXterm("tangential");
+        Assert.True(Shown("^tangential$"));
+        Assert.True(Shown(Translated));
+    }
+
+    [Fact]
+    public void BubbleAppearsWithAutoTranslateOffAndTranslatesOnClick()
+    {
+        StartTray("{\"AutoTranslate\":false}");
+        SelectInXterm("water");
+        Assert.True(Shown("^译$"));
+        Assert.False(Shown("^轻译$", 0));
+        Harness.Run("xdotool mousemove --window " + Window("^译$") + " 10 10 click 1");
+        Assert.True(Shown("^water$"));
+        Assert.True(Shown(Translated));
+    }
+
+    [Fact]
+    public void SelectionInAnExcludedAppIsIgnored()
+    {
+        StartTray("{\"ExcludedApps\":[\"xterm\"]}");
+        SelectInXterm("water");
+        Thread.Sleep(3000);
+        Assert.False(Shown("^轻译$", 0));
+        Assert.False(Shown("^译$", 0));
+    }
+
+    [Fact]
+    public void HotkeyTranslatesTheClipboardAndEscHidesThePopup()
+    {
+        StartTray(null);
+        Harness.Run("printf 磁场强度 | xclip -selection clipboard");
+        Harness.Run("xdotool key ctrl+alt+t");
+        Assert.True(Shown("^磁场强度$"));
+        Assert.True(Shown("^中 → 英$"));
+        Assert.True(Shown(Translated));
+        Harness.Run("xdotool keydown Escape sleep 0.3 keyup Escape");
+        Thread.Sleep(500);
+        Assert.False(Shown("^轻译$", 0));
+    }
+
+    [Fact]
+    public void DemoShowsItsPairsAndCopiesTheTranslation()
+    {
+        StartApp(null, demo: true);
+        var popup = Popup;
+        Assert.Equal("磁场强度矢量 H 的切向分量是连续的。", popup.Target.Text);
+        Click(Button(popup, "复制"));
+        Assert.Equal(popup.Target.Text, Clipboard.GetText());
+        // Selecting the Chinese "切向" pairs it with "Tangential", which "读选词" then reads.
+        UsePretendSpeech();
+        Release(popup.Target, popup.Target.Text.IndexOf("切向"), 2);
+        Click(Button(popup, "读选词"));
+        Assert.True(Harness.Until(() => File.Exists(spoken) && File.ReadAllText(spoken) == "Tangential"), popup.Status.Text);
+    }
+
+    [Fact]
+    public void ReadAloudSpeaksTheEnglishSideAndASecondClickStops()
+    {
+        UsePretendSpeech();
+        StartApp(null, demo: true);
+        var read = Button(Popup, "朗读");
+        Click(read);
+        Assert.Equal("停止", read.Text);
+        Assert.True(Harness.Until(() => File.Exists(spoken) && File.ReadAllText(spoken) == Popup.Source.Text));
+        Click(read);
+        Assert.Equal("朗读", read.Text);
+        Assert.True(Harness.Until(() => Process.GetProcesses().All(p => !Arguments(p).Contains(spoken + "-bin"))), "espeak-ng still running");
+    }
+
+    [Fact]
+    public void KnownPairIsMarkedWithoutALookupAndAnUnknownOneStartsOne()
+    {
+        StartApp(null, demo: true);
+        var popup = Popup;
+        LocalRuntime.Stop();
+        Release(popup.Source, 11, 9);
+        Assert.Equal("component ↔ 分量", popup.Status.Text);
+        Assert.Equal(0, popup.Lookups);
+        Release(popup.Target, popup.Target.Text.IndexOf("切向"), 2);
+        Assert.Equal("Tangential ↔ 切向", popup.Status.Text);
+        Release(popup.Source, 28, 8);
+        Assert.StartsWith("正在定位“magnetic”", popup.Status.Text);
+        Assert.Equal(1, popup.Lookups);
+    }
+
+    /// <summary>Selects a range in a box and lets go of a key, as a keyboard selection ends.</summary>
+    static void Release(RichTextBox box, int start, int length)
+    {
+        box.Select(start, length);
+        typeof(Control).GetMethod("OnKeyUp", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(box, new object[] { new KeyEventArgs(Keys.ShiftKey) });
+    }
+
+    /// <summary>Puts an espeak-ng first on PATH that lists the real voices but writes what it is given to speak into a file and waits.</summary>
+    void UsePretendSpeech()
+    {
+        string folder = spoken + "-bin";
+        Directory.CreateDirectory(folder);
+        string script = Path.Combine(folder, "espeak-ng");
+        File.WriteAllText(script, "#!/bin/sh\n[ \"$1\" = --voices ] && exec /usr/bin/espeak-ng \"$@\"\ncat > " + spoken + ".part; mv " + spoken + ".part " + spoken + "; sleep 30\n");
+        Harness.Run("chmod +x " + script);
+        Environment.SetEnvironmentVariable("PATH", folder + ":" + Environment.GetEnvironmentVariable("PATH"));
+    }
+
+    static string Arguments(Process process)
+    {
+        try { return File.ReadAllText("/proc/" + process.Id + "/cmdline").Replace('\0', ' '); } catch (Exception) { return ""; }
+    }
+}
