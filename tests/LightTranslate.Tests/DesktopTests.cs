@@ -60,34 +60,13 @@ public class DesktopTests : IDisposable
         string file = Path.Combine(Harness.Out, "settings.json");
         if (settings == null) File.Delete(file); else File.WriteAllText(file, settings);
         tray = Process.Start(new ProcessStartInfo("bash", "run.sh LightTranslate") { UseShellExecute = false, WorkingDirectory = Harness.Root });
-        Assert.True(Shown("即可互译", 60), "no start balloon");
+        Assert.True(Harness.Shown("即可互译", 60), "no start balloon");
     }
 
-    /// <summary>The first window on screen whose name (a control's text under Mono) matches, or null.</summary>
-    static string Window(string pattern)
-    {
-        string list = Harness.Run("for w in $(xdotool search --onlyvisible --name ''); do echo \"$w $(xdotool getwindowname $w)\"; done");
-        foreach (string line in list.Split('\n'))
-        {
-            int space = line.IndexOf(' ');
-            if (space > 0 && System.Text.RegularExpressions.Regex.IsMatch(line.Substring(space + 1), pattern)) return line.Substring(0, space);
-        }
-        return null;
-    }
-
-    static bool Shown(string pattern, int seconds = 15)
-    {
-        var watch = Stopwatch.StartNew();
-        do if (Window(pattern) != null) return true;
-        while (watch.Elapsed.TotalSeconds < seconds && Sleep());
-        return false;
-    }
 
     // The popup's status once a translation has come back with its pairs. Mono names a window by its
     // control's text, except a rich text box after its first text.
     const string Translated = "^选中任一词语查看对应";
-
-    static bool Sleep() { Thread.Sleep(200); return true; }
 
     /// <summary>Opens an xterm showing the word, then double-clicks it, holding the second press as a hand would.</summary>
     void SelectInXterm(string word)
@@ -103,8 +82,8 @@ public class DesktopTests : IDisposable
     {
         StartTray(null);
         SelectInXterm("tangential");
-        Assert.True(Shown("^tangential$"));
-        Assert.True(Shown(Translated));
+        Assert.True(Harness.Shown("^tangential$"));
+        Assert.True(Harness.Shown(Translated));
     }
 
     [Fact]
@@ -112,11 +91,11 @@ public class DesktopTests : IDisposable
     {
         StartTray("{\"AutoTranslate\":false}");
         SelectInXterm("water");
-        Assert.True(Shown("^译$"));
-        Assert.False(Shown("^轻译$", 0));
-        Harness.Run("xdotool mousemove --window " + Window("^译$") + " 10 10 click 1");
-        Assert.True(Shown("^water$"));
-        Assert.True(Shown(Translated));
+        Assert.True(Harness.Shown("^译$"));
+        Assert.False(Harness.Shown("^轻译$", 0));
+        Harness.Run("xdotool mousemove --window " + Harness.Window("^译$") + " 10 10 click 1");
+        Assert.True(Harness.Shown("^water$"));
+        Assert.True(Harness.Shown(Translated));
     }
 
     [Fact]
@@ -125,8 +104,8 @@ public class DesktopTests : IDisposable
         StartTray("{\"ExcludedApps\":[\"xterm\"]}");
         SelectInXterm("water");
         Thread.Sleep(3000);
-        Assert.False(Shown("^轻译$", 0));
-        Assert.False(Shown("^译$", 0));
+        Assert.False(Harness.Shown("^轻译$", 0));
+        Assert.False(Harness.Shown("^译$", 0));
     }
 
     [Fact]
@@ -135,12 +114,12 @@ public class DesktopTests : IDisposable
         StartTray(null);
         Harness.Run("printf 磁场强度 | xclip -selection clipboard");
         Harness.Run("xdotool key ctrl+alt+t");
-        Assert.True(Shown("^磁场强度$"));
-        Assert.True(Shown("^中 → 英$"));
-        Assert.True(Shown(Translated));
+        Assert.True(Harness.Shown("^磁场强度$"));
+        Assert.True(Harness.Shown("^中 → 英$"));
+        Assert.True(Harness.Shown(Translated));
         Harness.Run("xdotool keydown Escape sleep 0.3 keyup Escape");
         Thread.Sleep(500);
-        Assert.False(Shown("^轻译$", 0));
+        Assert.False(Harness.Shown("^轻译$", 0));
     }
 
     [Fact]

@@ -81,4 +81,26 @@ static class Harness
     {
         if (json == null) File.Delete(Config.PathName); else File.WriteAllText(Config.PathName, json);
     }
+
+    /// <summary>The first window on screen whose name (a control's text under Mono) matches, or null.</summary>
+    public static string Window(string pattern)
+    {
+        string list = Harness.Run("for w in $(xdotool search --onlyvisible --name ''); do echo \"$w $(xdotool getwindowname $w)\"; done");
+        foreach (string line in list.Split('\n'))
+        {
+            int space = line.IndexOf(' ');
+            if (space > 0 && System.Text.RegularExpressions.Regex.IsMatch(line.Substring(space + 1), pattern)) return line.Substring(0, space);
+        }
+        return null;
+    }
+
+    public static bool Shown(string pattern, int seconds = 15)
+    {
+        var watch = Stopwatch.StartNew();
+        do if (Window(pattern) != null) return true;
+        while (watch.Elapsed.TotalSeconds < seconds && Sleep());
+        return false;
+    }
+
+    static bool Sleep() { Thread.Sleep(200); return true; }
 }
