@@ -55,12 +55,12 @@ public class DesktopTests : IDisposable
     }
 
     /// <summary>Starts the tray app as the README does and waits for its start balloon.</summary>
-    void StartTray(string settings)
+    void StartTray(string settings, string mode = "", string shown = "即可互译")
     {
         string file = Path.Combine(Harness.Out, "settings.json");
         if (settings == null) File.Delete(file); else File.WriteAllText(file, settings);
-        tray = Process.Start(new ProcessStartInfo("bash", "run.sh LightTranslate") { UseShellExecute = false, WorkingDirectory = Harness.Root });
-        Assert.True(Harness.Shown("即可互译", 60), "no start balloon");
+        tray = Process.Start(new ProcessStartInfo("bash", "run.sh LightTranslate " + mode) { UseShellExecute = false, WorkingDirectory = Harness.Root });
+        Assert.True(Harness.Shown(shown, 60), "not started");
     }
 
 
@@ -123,6 +123,16 @@ public class DesktopTests : IDisposable
     }
 
     [Fact]
+    public void DraggingTheHeadingMovesThePopup()
+    {
+        StartTray(null, "--demo", "^英 → 中$");
+        string popup = Harness.Window("^轻译$"), before = Harness.Run("xdotool getwindowgeometry " + popup);
+        Harness.Run("xdotool mousemove --window " + Harness.Window("^英 → 中$") + " 5 5 mousedown 1 sleep 0.3 mousemove_relative 100 50 sleep 0.3 mouseup 1");
+        Thread.Sleep(500);
+        Assert.NotEqual(before, Harness.Run("xdotool getwindowgeometry " + popup));
+    }
+
+    [Fact]
     public void DemoShowsItsPairsAndCopiesTheTranslation()
     {
         StartApp(null, demo: true);
@@ -135,6 +145,26 @@ public class DesktopTests : IDisposable
         Release(popup.Target, popup.Target.Text.IndexOf("切向"), 2);
         Click(Button(popup, "读选词"));
         Assert.True(Harness.Until(() => File.Exists(spoken) && File.ReadAllText(spoken) == "Tangential"), popup.Status.Text);
+    }
+
+    [Fact]
+    public void FirstModelCallStartsTheRuntimeAndExitStopsIt()
+    {
+        StartApp(null, demo: true);
+        LocalRuntime.Stop();
+        Harness.Until(() => !Runtimes().Any());
+        Click(Popup.Run);
+        Assert.True(Harness.Until(() => Popup.Target.Text.StartsWith("切向分量")), Popup.Status.Text);
+        Assert.Single(Runtimes());
+        app.ExitThread();
+        app = null;
+        Assert.True(Harness.Until(() => !Runtimes().Any()));
+    }
+
+    static Process[] Runtimes()
+    {
+        string runtime = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtime", "ollama.exe");
+        return Process.GetProcesses().Where(p => Arguments(p).Contains(runtime)).ToArray();
     }
 
     [Fact]
