@@ -54,13 +54,16 @@ namespace System.Speech.Synthesis
     {
         const string Program = "espeak-ng";
         VoiceInfo voice;
+        List<InstalledVoice> voices;
         readonly List<Process> running = new List<Process>();
 
         public event EventHandler<SpeakCompletedEventArgs> SpeakCompleted;
 
+        // espeak-ng lists its voices once; the list is kept, as installed voices stay for the process.
         public ReadOnlyCollection<InstalledVoice> GetInstalledVoices()
         {
-            var voices = new List<InstalledVoice>();
+            if (voices != null) return voices.AsReadOnly();
+            var found = new List<InstalledVoice>();
             var list = new ProcessStartInfo(Program, "--voices") { UseShellExecute = false, RedirectStandardOutput = true };
             using (var process = Process.Start(list))
             {
@@ -70,10 +73,11 @@ namespace System.Speech.Synthesis
                 while ((line = process.StandardOutput.ReadLine()) != null)
                 {
                     var columns = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                    if (columns.Length >= 4) voices.Add(new InstalledVoice(new VoiceInfo(columns[3], columns[1])));
+                    if (columns.Length >= 4) found.Add(new InstalledVoice(new VoiceInfo(columns[3], columns[1])));
                 }
                 process.WaitForExit();
             }
+            voices = found;
             return voices.AsReadOnly();
         }
 

@@ -41,7 +41,6 @@ public class DesktopTests : IDisposable
     }
 
     static Popup Popup { get { return Application.OpenForms.OfType<Popup>().FirstOrDefault(); } }
-    static Bubble Bubble { get { return Application.OpenForms.OfType<Bubble>().FirstOrDefault(); } }
     static Button Button(Control form, string text) { return form.Controls.OfType<Button>().Single(b => b.Text == text); }
 
     /// <summary>Clicks a button as the mouse does; the popup's buttons take no focus, so PerformClick would not.</summary>
