@@ -2,7 +2,8 @@
 # Builds, tests and starts LightTranslate and Setup here, under Mono, with the stand-ins of stubs/.
 #   ./run.sh build                     build out/ (both programs and Setup's files) and stubs/bin/
 #   ./run.sh test                      build, then run the tests
-#   ./run.sh LightTranslate [--mode]   start the tray app, or one of its modes (--demo, --self-test, ...)
+#   ./run.sh LightTranslate [--mode]   start the tray app, or one of its modes (--demo, --self-test, ...),
+#                                      building first when out/ holds no build
 #   ./run.sh Setup                     start the installer
 # The Windows parts Mono lacks come from stubs/bin on MONO_PATH and LD_LIBRARY_PATH. Without a
 # display, Xvfb and trayer are started first, so the tray icon and its menu can be used.
@@ -26,6 +27,8 @@ display() {
     for _ in $(seq 50); do xdpyinfo >/dev/null 2>&1 && break; sleep 0.1; done
     trayer --edge bottom --align right --widthtype request >/dev/null 2>&1 &
 }
+
+case "$what" in LightTranslate|Setup) [ -f "$here/out/$what.exe" ] || build ;; esac
 
 case "$what" in
     build) build ;;
