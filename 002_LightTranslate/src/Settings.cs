@@ -37,7 +37,7 @@ public class Bubble : Form {
     protected override bool ShowWithoutActivation { get { return true; } }
     protected override CreateParams CreateParams { get { var p = base.CreateParams; p.ExStyle |= 0x08000000; return p; } }
     public Bubble(Action click) {
-        FormBorderStyle = FormBorderStyle.None; ShowInTaskbar = false; TopMost = true; Size = new Size(42, 36);
+        FormBorderStyle = FormBorderStyle.None; ShowInTaskbar = false; TopMost = true; StartPosition = FormStartPosition.Manual; Size = new Size(42, 36);
         var b = new Button { Text = "译", Dock = DockStyle.Fill, BackColor = Color.FromArgb(22, 105, 93), ForeColor = Color.White, FlatStyle = FlatStyle.Flat }; Controls.Add(b); b.Click += (s,e)=>click();
     }
 }

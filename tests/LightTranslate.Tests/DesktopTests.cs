@@ -86,13 +86,16 @@ public class DesktopTests : IDisposable
     }
 
     [Fact]
-    public void BubbleAppearsWithAutoTranslateOffAndTranslatesOnClick()
+    public void BubbleAppearsBesideTheSelectionWithAutoTranslateOffAndTranslatesOnClick()
     {
         StartTray("{\"AutoTranslate\":false}");
         SelectInXterm("water");
         Assert.True(Harness.Shown("^译$"));
         Assert.False(Harness.Shown("^轻译$", 0));
-        Harness.Run("xdotool mousemove --window " + Harness.Window("^译$") + " 10 10 click 1");
+        // The first bubble after the start stands where ReadSelection puts it, off the release point (310, 307).
+        string bubble = Harness.Window("^译$");
+        Assert.Contains("X=" + (310 + Ui.S(8)) + "\nY=" + (307 + Ui.S(14)) + "\n", Harness.Run("xdotool getwindowgeometry --shell " + bubble));
+        Harness.Run("xdotool mousemove --window " + bubble + " 10 10 mousedown 1 sleep 0.15 mouseup 1");
         Assert.True(Harness.Shown("^water$"));
         Assert.True(Harness.Shown(Translated));
     }
