@@ -138,10 +138,10 @@ namespace LightTranslate {
             hotkeys = new Hotkeys(() => FromClipboard());
             // MOD_ALT | MOD_CONTROL | MOD_NOREPEAT, 'T'
             if (!RegisterHotKey(hotkeys.Handle, 1, 0x4003, 0x54))
-                tray.ShowBalloonTip(4000, "轻译", "Ctrl+Alt+T 已被占用，请用托盘菜单翻译剪贴板。", ToolTipIcon.Info);
+                ShowBalloon(4000, "轻译", "Ctrl+Alt+T 已被占用，请用托盘菜单翻译剪贴板。", ToolTipIcon.Info);
             timer = new System.Windows.Forms.Timer { Interval = 70 }; timer.Tick += delegate { Tick(); }; timer.Start();
             if (demo) Demo();
-            else tray.ShowBalloonTip(5000, "轻译离线版 " + Latest + " 已启动", "选中英文或中文即可互译，无需 API Key。首次翻译需加载模型。", ToolTipIcon.Info);
+            else ShowBalloon(5000, "轻译离线版 " + Latest + " 已启动", "选中英文或中文即可互译，无需 API Key。首次翻译需加载模型。", ToolTipIcon.Info);
             if (live) {
                 selection = new Selection { Text = "Tangential component of the magnetic field intensity vector H is continuous, but the tangential component of magnetic flux density vector B is not continuous across a surface of discontinuity separating two conducting media",
                     Context = "Tangential component of the magnetic field intensity vector H is continuous, but the tangential component of magnetic flux density vector B is not continuous across a surface of discontinuity separating two conducting media" };
@@ -153,23 +153,25 @@ namespace LightTranslate {
                 later.Start();
             }
         }
+        // ShowBalloonTip does not set BalloonTipTitle, which the click handler reads.
+        void ShowBalloon(int timeout, string title, string text, ToolTipIcon icon) { tray.BalloonTipTitle = title; tray.ShowBalloonTip(timeout, title, text, icon); }
         async Task CheckForUpdate(bool manual) {
             if (!manual && !config.CheckUpdates) return;
             try {
                 var release = await UpdateChecker.Check("offline", System.Threading.CancellationToken.None);
                 if (release != null) {
-                    tray.ShowBalloonTip(10000, "轻译离线版有新版本 " + release.Display,
+                    ShowBalloon(10000, "轻译离线版有新版本 " + release.Display,
                         (release.Notes.Length > 0 ? release.Notes + "\n" : "") + "点击此提示打开官网下载页。升级会保留模型、运行组件和设置。", ToolTipIcon.Info);
-                } else if (manual) tray.ShowBalloonTip(3000, "轻译离线版", "当前已是最新版本 " + Latest + "。", ToolTipIcon.Info);
+                } else if (manual) ShowBalloon(3000, "轻译离线版", "当前已是最新版本 " + Latest + "。", ToolTipIcon.Info);
             } catch {
-                if (manual) tray.ShowBalloonTip(3000, "轻译离线版", "暂时无法检查更新，请稍后重试或直接访问官网。", ToolTipIcon.Info);
+                if (manual) ShowBalloon(3000, "轻译离线版", "暂时无法检查更新，请稍后重试或直接访问官网。", ToolTipIcon.Info);
             }
         }
         void ToggleCurrentApp() {
             if (lastApp.Length == 0) return;
             bool excluded = AppFilter.Toggle(config.ExcludedApps, lastApp);
             try { config.Save(); } catch { }
-            tray.ShowBalloonTip(3000, "轻译离线版", excluded ? "已在 " + lastApp + " 中停用划词；手动复制后仍可按 Ctrl+Alt+T 翻译。" : "已在 " + lastApp + " 中恢复划词。", ToolTipIcon.Info);
+            ShowBalloon(3000, "轻译离线版", excluded ? "已在 " + lastApp + " 中停用划词；手动复制后仍可按 Ctrl+Alt+T 翻译。" : "已在 " + lastApp + " 中恢复划词。", ToolTipIcon.Info);
         }
         void EditExcludedApps() {
             if (settingsOpen) return;
