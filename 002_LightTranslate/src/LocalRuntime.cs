@@ -27,7 +27,7 @@ namespace LightTranslate
                 psi.EnvironmentVariables["OLLAMA_NO_CLOUD"] = "1";
                 psi.EnvironmentVariables["OLLAMA_MAX_LOADED_MODELS"] = "1";
                 psi.EnvironmentVariables["OLLAMA_NUM_PARALLEL"] = "1";
-                owned = Process.Start(psi);
+                if (owned == null || owned.HasExited) owned = Process.Start(psi);
                 for (int i = 0; i < 60; i++)
                 {
                     token.ThrowIfCancellationRequested();

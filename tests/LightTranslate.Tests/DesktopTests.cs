@@ -163,6 +163,21 @@ public class DesktopTests : IDisposable
         Assert.True(Harness.Until(() => !Runtimes().Any()));
     }
 
+    [Fact]
+    public void ALookupCancelledWhileTheRuntimeStartsLeavesNoRuntimeAfterExit()
+    {
+        StartApp(null, demo: true);
+        LocalRuntime.Stop();
+        Harness.Until(() => !Runtimes().Any());
+        // "magnetic", then "field" at once: the second lookup cancels the first while the runtime starts.
+        Release(Popup.Source, 28, 8);
+        Release(Popup.Source, 37, 5);
+        Assert.True(Harness.Until(() => Popup.Lookups == 0, 30), Popup.Status.Text);
+        app.ExitThread();
+        app = null;
+        Assert.True(Harness.Until(() => !Runtimes().Any()));
+    }
+
     static Process[] Runtimes()
     {
         string runtime = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtime", "ollama.exe");
