@@ -33,7 +33,7 @@ public class DesktopTests : IDisposable
         if (xterm != null && !xterm.HasExited) xterm.Kill();
         if (tray != null && !tray.HasExited) tray.Kill();
         File.Delete(Path.Combine(Harness.Out, "settings.json"));
-        Harness.Run("pkill -f 'out/runtime/[o]llama.exe serve' || true");
+        Harness.Run("pkill -f '" + Harness.Root + "/out/runtime/[o]llama.exe serve' || true");
         Harness.WriteSettings(null);
         LocalRuntime.Stop();
         Harness.Pump(200);

@@ -36,7 +36,7 @@ public class ProgramModeTests
             Assert.Contains("\"chinese\":\"分量\"", File.ReadAllText(Path.Combine(Harness.Out, "精确选词测试.json")));
             Assert.True(File.Exists(Path.Combine(Harness.Out, "精确选词效果.png")));
         }
-        finally { Harness.Run("pkill -f 'out/runtime/[o]llama.exe serve' || true"); }
+        finally { Harness.Run("pkill -f '" + Harness.Root + "/out/runtime/[o]llama.exe serve' || true"); }
     }
 
     [Fact]
