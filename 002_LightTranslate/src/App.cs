@@ -75,17 +75,19 @@ namespace LightTranslate {
                 SendKeys.SendWait("^c");
                 for (int attempt = 0; attempt < 10; attempt++) {
                     await Task.Delay(40);
-                    if (!SamePdfGesture(version, window)) return null;
                     var current = GetClipboardSequenceNumber();
                     if (current != beforeSequence) {
                         uint owner, we; GetWindowThreadProcessId(GetClipboardOwner(), out owner);
                         GetWindowThreadProcessId(window, out we);
                         if (owner != we) return null;   // A newer foreign copy owns the clipboard; leave it untouched.
+                        changed = current;   // Our copy landed: from here on the finally block puts the snapshot back.
+                    }
+                    if (!SamePdfGesture(version, window)) return null;
+                    if (current != beforeSequence) {
                         try {
                             if (!Clipboard.ContainsText()) return null;
                             copied = Clipboard.GetText();
                             if (current != GetClipboardSequenceNumber()) return null;
-                            changed = current;
                             break;
                         } catch { }
                     }

@@ -110,6 +110,35 @@ public class DesktopTests : IDisposable
         Assert.False(Harness.Shown("^译$", 0));
     }
 
+    /// <summary>
+    /// Starts pdf-viewer.c, built as chrome, showing paper.pdf with "original" on the clipboard; it answers
+    /// the app's Ctrl+C by copying the given text, or an image alone when that is empty. Then drags across it.
+    /// </summary>
+    void SelectInPdf(string copied)
+    {
+        string viewer = spoken + "-pdf/chrome";
+        Directory.CreateDirectory(Path.GetDirectoryName(viewer));
+        Harness.Run("gcc -o " + viewer + " tests/LightTranslate.Tests/pdf-viewer.c -lX11");
+        if (xterm != null) xterm.Kill();
+        xterm = Process.Start(viewer, "original \"" + copied + "\"");
+        Harness.Run("xdotool search --sync --onlyvisible --name '^paper.pdf$'");
+        Harness.Run("xdotool mousemove 320 320 mousedown 1 sleep 0.2 mousemove 380 330 sleep 0.2 mouseup 1");
+    }
+
+    [Fact]
+    public void ASelectionInAPdfIsCopiedAndTranslatedAndTheClipboardPutBackEvenWhenTheCopyHoldsNoText()
+    {
+        StartTray(null);
+        SelectInPdf("tangential");
+        Assert.True(Harness.Shown("^tangential$"));
+        Assert.True(Harness.Shown(Translated));
+        Assert.Equal("original", Harness.Run("xclip -o -selection clipboard"));
+        Harness.Run("xdotool keydown Escape sleep 0.3 keyup Escape");
+        SelectInPdf("");
+        Thread.Sleep(3000);
+        Assert.Equal("original", Harness.Run("xclip -o -selection clipboard || true"));
+    }
+
     [Fact]
     public void HotkeyTranslatesTheClipboardAndEscHidesThePopup()
     {
