@@ -69,6 +69,7 @@ namespace LightTranslate {
             if (args.Length > 0 && args[0] == "--integration-test") {
                 try { IntegrationTest(); }
                 catch (Exception ex) { File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "integration-error.txt"), ex.ToString()); Environment.ExitCode = 1; }
+                finally { LocalRuntime.Stop(); }
                 return;
             }
 
