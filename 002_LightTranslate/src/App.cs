@@ -306,7 +306,7 @@ namespace LightTranslate {
                 if (!ReferenceEquals(cancellation, wordRequest) || !popup.Visible || popup.Source.Text != englishAtStart || popup.Target.Text != targetAtStart) return;
                 if (match != null) popup.Refine(match, start, length);
                 else popup.Status.Text = "暂时无法确定对应词语，请多选一两个字重试。";
-            } catch (OperationCanceledException) { } catch { if (ReferenceEquals(cancellation, wordRequest)) { popup.Status.Text = "词语查询暂时失败，请重新选择。"; } }
+            } catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { } catch { if (ReferenceEquals(cancellation, wordRequest)) { popup.Status.Text = "词语查询暂时失败，请重新选择。"; } }
         }
 
         async Task RefineEnglishCore(int start, int length) {
@@ -320,7 +320,7 @@ namespace LightTranslate {
                     if (match != null) popup.Exact(match);
                     else popup.Status.Text = "没有确定的独立对应，可选中完整短语重试。";
                 }
-            } catch (OperationCanceledException) { } catch { if (ReferenceEquals(cancellation, wordRequest)) { popup.Status.Text = "定位暂时失败，请重新选择。"; } }
+            } catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { } catch { if (ReferenceEquals(cancellation, wordRequest)) { popup.Status.Text = "定位暂时失败，请重新选择。"; } }
         }
 
         async void Translate() {
