@@ -183,7 +183,8 @@ namespace LightTranslate {
   }
   /// <summary>
   /// The chinese parameter holds the translation fragment in either direction. The model's answer
-  /// is returned only when it occurs in source ignoring case; otherwise the result is null.
+  /// is returned only when it occurs in source ignoring case and is not the unsure answer "?";
+  /// otherwise the result is null.
   /// </summary>
   public static async Task<string> Match(Config config, string source, string translation, string chinese, CancellationToken token) {
    await LocalRuntime.Ensure(token);
@@ -194,7 +195,7 @@ namespace LightTranslate {
    // Strips the surrounding ASCII quotes, curly quotes and backticks that the model may wrap its
    // answer in.
    string r = raw.Trim().Trim('"', '\'', '`', '“', '”');
-   return source.IndexOf(r, StringComparison.OrdinalIgnoreCase) >= 0 && r.Length > 0 ? r : null;
+   return source.IndexOf(r, StringComparison.OrdinalIgnoreCase) >= 0 && r.Length > 0 && r != "?" ? r : null;
   }
 
   /// <summary>
@@ -214,7 +215,8 @@ namespace LightTranslate {
 
   /// <summary>
   /// Finds the counterpart of the source range [start, start+length) in translation. Returns null
-  /// when the model's answer is absent from translation or no copy can be chosen.
+  /// when the model answers "?" (unsure), its answer is absent from translation or no copy can be
+  /// chosen.
   /// </summary>
   public static async Task<Span> MatchEnglish(Config config, string source, string translation, int start, int length, CancellationToken token) {
    await LocalRuntime.Ensure(token);
@@ -226,7 +228,7 @@ namespace LightTranslate {
    string raw = await Ask(config, question, null, token);
    string r = raw.Trim().Trim('"', '\'', '`', '“', '”');
    var hits = Locations(translation, r);
-   if (hits.Count == 0) return null;
+   if (hits.Count == 0 || r == "?") return null;
    var same = Locations(source, fragment);
    int current = same.IndexOf(start);
    int selected = 0;
