@@ -56,7 +56,7 @@ namespace LightTranslate
 
         public static void Stop()
         {
-            try { if (owned != null && !owned.HasExited) owned.Kill(); } catch { }
+            try { if (owned != null && !owned.HasExited) { owned.Kill(); owned.WaitForExit(); } } catch { }
         }
     }
 }
