@@ -117,9 +117,12 @@ public class DesktopTests : IDisposable
     void SelectInPdf(string copied)
     {
         string viewer = spoken + "-pdf/chrome";
-        Directory.CreateDirectory(Path.GetDirectoryName(viewer));
-        Harness.Run("gcc -o " + viewer + " tests/LightTranslate.Tests/pdf-viewer.c -lX11");
-        if (xterm != null) xterm.Kill();
+        if (!File.Exists(viewer))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(viewer));
+            Harness.Run("gcc -o " + viewer + " tests/LightTranslate.Tests/pdf-viewer.c -lX11");
+        }
+        if (xterm != null) { xterm.Kill(); xterm.WaitForExit(); }
         xterm = Process.Start(viewer, "original \"" + copied + "\"");
         Harness.Run("xdotool search --sync --onlyvisible --name '^paper.pdf$'");
         Harness.Run("xdotool mousemove 320 320 mousedown 1 sleep 0.2 mousemove 380 330 sleep 0.2 mouseup 1");
