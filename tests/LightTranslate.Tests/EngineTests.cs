@@ -4,7 +4,7 @@ using System.Threading;
 using LightTranslate;
 using Xunit;
 
-/// <summary>Translation through Engine and the runtime LocalRuntime starts beside the code (jobs 6, 17).</summary>
+/// <summary>Translation through Engine and the runtime LocalRuntime starts beside the code.</summary>
 public class EngineTests : IDisposable
 {
     public EngineTests() { Harness.PullModel(); }

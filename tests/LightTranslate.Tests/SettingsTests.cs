@@ -4,7 +4,7 @@ using System.Windows.Forms;
 using LightTranslate;
 using Xunit;
 
-/// <summary>Settings saved from the dialog and read back at the next start (job 11), and the app list's rules (job 12).</summary>
+/// <summary>Settings saved from the dialog and read back at the next start, and the app list's rules.</summary>
 public class SettingsTests
 {
     [Fact]

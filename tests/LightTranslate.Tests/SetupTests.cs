@@ -4,7 +4,7 @@ using System.IO;
 using Xunit;
 
 /// <summary>
-/// Setup started as the README starts it (job 18), installing into its default folder under a
+/// Setup started as the README starts it, installing into its default folder under a
 /// fresh data folder whose runtime/ already holds the runtime stand-in and its ready marker.
 /// </summary>
 public class SetupTests : IDisposable

@@ -1,7 +1,7 @@
 using LightTranslate;
 using Xunit;
 
-/// <summary>The rules the update check rests on (job 13).</summary>
+/// <summary>The rules the update check rests on.</summary>
 public class UpdateCheckerTests
 {
     [Fact]
