@@ -145,8 +145,7 @@ namespace LightTranslate {
             if (demo) Demo();
             else ShowBalloon(5000, "轻译离线版 " + Latest + " 已启动", "选中英文或中文即可互译，无需 API Key。首次翻译需加载模型。", ToolTipIcon.Info);
             if (live) {
-                selection = new Selection { Text = "Tangential component of the magnetic field intensity vector H is continuous, but the tangential component of magnetic flux density vector B is not continuous across a surface of discontinuity separating two conducting media",
-                    Context = "Tangential component of the magnetic field intensity vector H is continuous, but the tangential component of magnetic flux density vector B is not continuous across a surface of discontinuity separating two conducting media" };
+                selection = new Selection { Text = Program.Example, Context = Program.Example };
                 release = Cursor.Position; ShowSelection(); Translate();
             }
             if (!demo && !live) {
