@@ -82,7 +82,7 @@ namespace LightTranslate {
         public static bool Edit(IWin32Window owner, List<string> list, string currentApp) {
             using (var f = new Form()) {
                 f.Text = "不取词的应用"; f.ClientSize = new Size(470, 400);
-                f.Font = new Font("Microsoft YaHei UI", 10f);
+                f.Font = new Font(Ui.FontName, 10f);
                 f.StartPosition = FormStartPosition.CenterParent;
                 f.FormBorderStyle = FormBorderStyle.FixedDialog;
                 f.MaximizeBox = false; f.MinimizeBox = false; f.ShowInTaskbar = false;

@@ -8,7 +8,7 @@ using System; using System.Windows.Forms; using System.Drawing; using System.IO;
 namespace LightTranslate {
 public class Settings : Form {
     public Settings(Config config) {
-        Text = "轻译离线版 0.7 · 设置"; ClientSize = new Size(540, 318); Font = new Font("Microsoft YaHei UI", 10F);
+        Text = "轻译离线版 0.7 · 设置"; ClientSize = new Size(540, 318); Font = new Font(Ui.FontName, 10F);
         StartPosition = FormStartPosition.CenterScreen; FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false;
         Controls.Add(new Label { Text="本机翻译已配置  ·  Qwen3 4B", Left=22, Top=22, Width=490, Height=30, ForeColor=Color.Teal });
         Controls.Add(new Label { Text="无需注册、无需 API Key。\n文字由这台电脑处理，模型下载完成后可离线使用。\n首次翻译需要加载模型，请稍等；闲置 5 分钟后释放模型内存。", Left=22, Top=65, Size=new Size(495,80) });
