@@ -16,7 +16,7 @@ namespace LightTranslate {
         [DllImport("user32.dll", CharSet=CharSet.Unicode)] static extern int GetWindowText(IntPtr hwnd, StringBuilder text, int count);
         [DllImport("user32.dll")] static extern uint GetClipboardSequenceNumber();
         [DllImport("user32.dll")] static extern IntPtr GetClipboardOwner();
-        [DllImport("user32.dll")] static extern short GetAsyncKeyState(int key);
+        [DllImport("user32.dll")] static extern short GetAsyncKeyState(Keys key);
         [DllImport("user32.dll")] static extern IntPtr GetForegroundWindow();
         [DllImport("user32.dll")] static extern uint GetWindowThreadProcessId(IntPtr window, out uint pid);
         [DllImport("user32.dll")] static extern bool RegisterHotKey(IntPtr window, int id, uint modifiers, uint key);
@@ -35,7 +35,7 @@ namespace LightTranslate {
 
         bool SamePdfGesture(int version, IntPtr window) {
             return pdfGesture && version == generation && !paused && !settingsOpen && GetForegroundWindow() == window &&
-                GetAsyncKeyState(0x01) >= 0 && GetAsyncKeyState(0x10) >= 0 && GetAsyncKeyState(0x11) >= 0 && GetAsyncKeyState(0x12) >= 0;
+                GetAsyncKeyState(Keys.LButton) >= 0 && GetAsyncKeyState(Keys.ShiftKey) >= 0 && GetAsyncKeyState(Keys.ControlKey) >= 0 && GetAsyncKeyState(Keys.Menu) >= 0;
         }
 
         static bool SnapshotTextClipboard(out DataObject snapshot) {
@@ -192,11 +192,11 @@ namespace LightTranslate {
         static bool Own(IntPtr window) { uint pid; GetWindowThreadProcessId(window, out pid); return (int)pid == Process.GetCurrentProcess().Id; }
 
         void Tick() {
-            bool down = GetAsyncKeyState(0x01) < 0;
-            bool shift = GetAsyncKeyState(0x10) < 0;
+            bool down = GetAsyncKeyState(Keys.LButton) < 0;
+            bool shift = GetAsyncKeyState(Keys.ShiftKey) < 0;
             var point = Cursor.Position;
             if (down && !mouseDown) pressPoint = point;
-            if (GetAsyncKeyState(0x1B) < 0) { popup.Hide(); bubble.Hide(); generation++; due = 0; }
+            if (GetAsyncKeyState(Keys.Escape) < 0) { popup.Hide(); bubble.Hide(); generation++; due = 0; }
             // Clicking elsewhere dismisses everything.
             if (down && !mouseDown && !popup.Bounds.Contains(point) && !bubble.Bounds.Contains(point)) { popup.Hide(); bubble.Hide(); generation++; due = 0; }
 
@@ -227,12 +227,12 @@ namespace LightTranslate {
                 Selection s = null;
                 for (int attempt = 0; attempt < 3; attempt++) {
                     if (attempt > 0) await Task.Delay(180);
-                    if (version != generation || paused || settingsOpen || GetForegroundWindow() != w || GetAsyncKeyState(0x01) < 0) return;
+                    if (version != generation || paused || settingsOpen || GetForegroundWindow() != w || GetAsyncKeyState(Keys.LButton) < 0) return;
                     s = await Task.Run(() => Capture(p, w));
                     if (s != null) break;
                 }
                 if (s == null) s = await CopyPdfSelection(version, w, PdfLimit);
-                if (s == null || version != generation || paused || settingsOpen || GetForegroundWindow() != w || GetAsyncKeyState(0x01) < 0) return;
+                if (s == null || version != generation || paused || settingsOpen || GetForegroundWindow() != w || GetAsyncKeyState(Keys.LButton) < 0) return;
                 selection = s;
                 bubble.Location = new Point(Math.Min(p.X + Ui.S(8), Screen.FromPoint(p).WorkingArea.Right - bubble.Width), Math.Min(p.Y + Ui.S(14), Screen.FromPoint(p).WorkingArea.Bottom - bubble.Height));
                 if (config.AutoTranslate) { ShowSelection(); Translate(); } else bubble.Show();
