@@ -252,15 +252,15 @@ namespace LightTranslate {
         public static Selection Capture(Point point, IntPtr window) {
             uint pid; GetWindowThreadProcessId(window, out pid);
             if (pid == 0) return null;
-            var points = new System.Collections.Generic.List<AutomationElement>();
-            try { points.Add(AutomationElement.FromPoint(new System.Windows.Point(point.X, point.Y))); } catch { }
-            try { points.Add(AutomationElement.FocusedElement); } catch { }
-            foreach (var onePoint in points) foreach (TreeWalker walker in new[] { TreeWalker.ControlViewWalker, TreeWalker.RawViewWalker }) {
-                var item = onePoint;
+            var candidates = new System.Collections.Generic.List<AutomationElement>();
+            try { candidates.Add(AutomationElement.FromPoint(new System.Windows.Point(point.X, point.Y))); } catch { }
+            try { candidates.Add(AutomationElement.FocusedElement); } catch { }
+            foreach (var candidate in candidates) foreach (TreeWalker walker in new[] { TreeWalker.ControlViewWalker, TreeWalker.RawViewWalker }) {
+                var item = candidate;
                 // Walk up a bounded, same-process ancestor chain from each candidate.
                 for (int ancestor = 0; ancestor < 16 && item != null; ancestor++) {
                     try {
-                        var info = item.Current; if (info.IsPassword || item.Current.ProcessId != (int)pid) break;
+                        if (item.Current.IsPassword || item.Current.ProcessId != (int)pid) break;
                     } catch { break; }
                     try {
                         object pattern;
