@@ -77,9 +77,9 @@ namespace LightTranslate {
                     await Task.Delay(40);
                     var current = GetClipboardSequenceNumber();
                     if (current != beforeSequence) {
-                        uint owner, we; GetWindowThreadProcessId(GetClipboardOwner(), out owner);
-                        GetWindowThreadProcessId(window, out we);
-                        if (owner != we) return null;   // A newer foreign copy owns the clipboard; leave it untouched.
+                        uint owner, viewer; GetWindowThreadProcessId(GetClipboardOwner(), out owner);
+                        GetWindowThreadProcessId(window, out viewer);
+                        if (owner != viewer) return null;   // A newer foreign copy owns the clipboard; leave it untouched.
                         changed = current;   // Our copy landed: from here on the finally block puts the snapshot back.
                     }
                     if (!SamePdfGesture(version, window)) return null;
