@@ -105,7 +105,7 @@ namespace LightTranslate {
                 }
             }
         }
-        const string Latest = "0.7";
+        const string CurrentVersion = "0.7";
         NotifyIcon tray; Popup popup; Bubble bubble; System.Windows.Forms.Timer timer; Hotkeys hotkeys;
         ToolStripMenuItem appToggle; string lastApp = ""; Config config = Config.Load();
         bool mouseDown, shiftDown, paused, reading, settingsOpen;
@@ -143,7 +143,7 @@ namespace LightTranslate {
                 ShowBalloon(4000, "轻译", "Ctrl+Alt+T 已被占用，请用托盘菜单翻译剪贴板。", ToolTipIcon.Info);
             timer = new System.Windows.Forms.Timer { Interval = 70 }; timer.Tick += delegate { Tick(); }; timer.Start();
             if (demo) Demo();
-            else ShowBalloon(5000, "轻译离线版 " + Latest + " 已启动", "选中英文或中文即可互译，无需 API Key。首次翻译需加载模型。", ToolTipIcon.Info);
+            else ShowBalloon(5000, "轻译离线版 " + CurrentVersion + " 已启动", "选中英文或中文即可互译，无需 API Key。首次翻译需加载模型。", ToolTipIcon.Info);
             if (live) {
                 selection = new Selection { Text = Program.Example, Context = Program.Example };
                 release = Cursor.Position; ShowSelection(); Translate();
@@ -163,7 +163,7 @@ namespace LightTranslate {
                 if (release != null) {
                     ShowBalloon(10000, "轻译离线版有新版本 " + release.Display,
                         (release.Notes.Length > 0 ? release.Notes + "\n" : "") + "点击此提示打开官网下载页。升级会保留模型、运行组件和设置。", ToolTipIcon.Info);
-                } else if (manual) ShowBalloon(3000, "轻译离线版", "当前已是最新版本 " + Latest + "。", ToolTipIcon.Info);
+                } else if (manual) ShowBalloon(3000, "轻译离线版", "当前已是最新版本 " + CurrentVersion + "。", ToolTipIcon.Info);
             } catch {
                 if (manual) ShowBalloon(3000, "轻译离线版", "暂时无法检查更新，请稍后重试或直接访问官网。", ToolTipIcon.Info);
             }
