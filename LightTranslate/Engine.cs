@@ -100,17 +100,17 @@ namespace LightTranslate {
   /// </summary>
   public static async Task<string> Ask(Config config, string prompt, object format, CancellationToken token) {
    var web = new JavaScriptSerializer();
-   var request_dict = new Dictionary<string, object> {
+   var request = new Dictionary<string, object> {
     { "model", config.Model }, { "messages", new object[] { new { role = "user", content = prompt } } }, { "stream", false },
     { "keep_alive", "5m" }, { "options", new { temperature = 0, num_ctx = 8192, num_predict = 2500 } }
    };
-   if (format != null) request_dict["format"] = format;
+   if (format != null) request["format"] = format;
    // The proxy and redirects are disabled, so the request goes straight to config.Endpoint. A new
    // client is created for each call and disposed afterwards.
    using (var handler = new HttpClientHandler { AllowAutoRedirect = false, UseProxy = false })
    using (var http = new HttpClient(handler)) {
     http.Timeout = TimeSpan.FromMinutes(3);
-    using (var response = await http.PostAsync(config.Endpoint, new StringContent(web.Serialize(request_dict), Encoding.UTF8, "application/json"), token)) {
+    using (var response = await http.PostAsync(config.Endpoint, new StringContent(web.Serialize(request), Encoding.UTF8, "application/json"), token)) {
      // A 404 status gets its own message about the local model; every other non-success status
      // shares one generic engine error.
      if (!response.IsSuccessStatusCode) throw new Exception(response.StatusCode == HttpStatusCode.NotFound ? "本地模型缺失，请恢复 models 文件夹。" : "本机引擎出错，请关闭轻译后重试。");
