@@ -73,12 +73,12 @@ namespace LightTranslate {
   }
   public static void ResolveOccurrences(string source, Answer answer) {
    // Model-provided occurrence numbers are not trusted: align each phrase left to right.
-   bool[] soused = new bool[source.Length], tused = new bool[answer.translation.Length];
+   bool[] sourceUsed = new bool[source.Length], targetUsed = new bool[answer.translation.Length];
    var kept = new List<Pair>();
    foreach (Pair p in answer.alignments) {
     if (p == null || string.IsNullOrEmpty(p.source) || string.IsNullOrEmpty(p.target)) continue;
-    int sc = FreeOccurrence(source, p.source, soused);
-    int tc = FreeOccurrence(answer.translation, p.target, tused);
+    int sc = FreeOccurrence(source, p.source, sourceUsed);
+    int tc = FreeOccurrence(answer.translation, p.target, targetUsed);
     // A pair with no free copy on either side is discarded rather than allowed to overlap an
     // earlier pair.
     if (sc < 0 || tc < 0) continue;
@@ -86,8 +86,8 @@ namespace LightTranslate {
     // Offsets are recomputed from the chosen occurrence numbers only to mark those characters as
     // used.
     int s = Occurrence(source, p.source, sc), t = Occurrence(answer.translation, p.target, tc);
-    for (int i = s; i < s + p.source.Length; i++) soused[i] = true;
-    for (int i = t; i < t + p.target.Length; i++) tused[i] = true;
+    for (int i = s; i < s + p.source.Length; i++) sourceUsed[i] = true;
+    for (int i = t; i < t + p.target.Length; i++) targetUsed[i] = true;
     kept.Add(p);
    }
    // From here on, alignments holds only pairs that Align can place, with corrected occurrence
