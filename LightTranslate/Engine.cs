@@ -239,17 +239,17 @@ namespace LightTranslate {
    if (hits.Count > 1 && !(same.Count == hits.Count && current >= 0)) {
     // Repeated ordinary words need the full sentence unless their punctuation
     // structure in source and answer is identical and unique.
-    var commas = new Regex(@"[,，;；。.!?！？]");
+    var punctuation = new Regex(@"[,，;；。.!?！？]");
     // Counts clause and sentence punctuation before the selection, to find the same clause in the
     // translation.
-    int sourcePrefixPunctuation = commas.Matches(source.Substring(0, start)).Count;
+    int sourcePrefixPunctuation = punctuation.Matches(source.Substring(0, start)).Count;
     var copies = new List<int>();
     // The heuristic runs only when both texts, ignoring one trailing full stop, have the same
     // number of punctuation marks. Hits preceded by the same count as the selection become
     // candidates.
-    if (commas.Matches(source.TrimEnd('.', '。')).Count == commas.Matches(translation.TrimEnd('.', '。')).Count) {
+    if (punctuation.Matches(source.TrimEnd('.', '。')).Count == punctuation.Matches(translation.TrimEnd('.', '。')).Count) {
      for (int i = 0; i < hits.Count; i++)
-      if (commas.Matches(translation.Substring(0, hits[i])).Count == sourcePrefixPunctuation) copies.Add(i);
+      if (punctuation.Matches(translation.Substring(0, hits[i])).Count == sourcePrefixPunctuation) copies.Add(i);
     }
     // Exactly one matching clause settles the choice without another model call.
     if (copies.Count == 1) return new Span { S = start, SL = length, T = hits[copies[0]], TL = r.Length };
