@@ -203,7 +203,7 @@ internal class SetupForm : Form
                 catch(HttpRequestException) {}
                 catch(TaskCanceledException) { token.ThrowIfCancellationRequested(); }
                 if(occupied) throw new Exception("安装端口正在使用，请关闭其他轻译安装窗口后重试。");
-                engine=Process.Start(info); bool ready2=false;
+                engine=Process.Start(info); bool serving=false;
                 // Polls up to 60 times with 500 ms pauses, about 30 s plus request time, and fails
                 // early if the server process exits.
                 for(int i=0;i<60;i++)
@@ -212,11 +212,11 @@ internal class SetupForm : Form
                     if(engine.HasExited) throw new Exception("本机引擎未能启动，请检查系统是否为 Windows 10/11。");
                     // Connection refusals while the server is still starting are ignored and
                     // retried.
-                    try { using(var r=await api.GetAsync("http://127.0.0.1:11436/api/version",token)) if(r.IsSuccessStatusCode){ready2=true;break;} }
+                    try { using(var r=await api.GetAsync("http://127.0.0.1:11436/api/version",token)) if(r.IsSuccessStatusCode){serving=true;break;} }
                     catch(HttpRequestException) {}
                     await Task.Delay(500,token);
                 }
-                if(!ready2) throw new Exception("引擎启动超时，请重试。");
+                if(!serving) throw new Exception("引擎启动超时，请重试。");
                 var requestPull=new HttpRequestMessage(HttpMethod.Post,"http://127.0.0.1:11436/api/pull");
                 requestPull.Content=new StringContent(new JavaScriptSerializer().Serialize(new{model=Model,stream=true}),Encoding.UTF8,"application/json");
                 using(requestPull)
