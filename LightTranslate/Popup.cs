@@ -409,7 +409,7 @@ namespace LightTranslate {
             try {
                 RichTextBox box = chinese ? Target : Source;
                 var matchingEnglish = new SortedDictionary<int, string>();
-                int sourceStart = box.SelectionStart, sourceLength = box.SelectionLength;
+                int selectionStart = box.SelectionStart, selectionLength = box.SelectionLength;
                 // Both selections are saved because Mark moves them. They are restored at the end,
                 // so the user's selection survives the recoloring.
                 int originalSourceStart = Source.SelectionStart, originalSourceLength = Source.SelectionLength;
@@ -420,7 +420,7 @@ namespace LightTranslate {
                     // A span is marked only when its range on the selected side lies wholly inside
                     // the selection. With the selection 5 to 11, a span at 6 of length 3 is
                     // marked, but one at 10 of length 3 is not.
-                    if (sourceLength > 0 && s >= sourceStart && s + len <= sourceStart + sourceLength) {
+                    if (selectionLength > 0 && s >= selectionStart && s + len <= selectionStart + selectionLength) {
                         Mark(Source, p.S, p.SL);
                         Mark(Target, p.T, p.TL);
                         if (english) {
